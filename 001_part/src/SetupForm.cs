@@ -416,11 +416,11 @@ class SetupForm : Form
             // Lines starting with "! " show as a navy note in the failure label; they do not mark
             // a failure.
             if (line.StartsWith("! ")) { failText.Text = line.Substring(2); failText.ForeColor = Color.Navy; failText.Visible = true; }
-            // Step lines look like "N/6 text". line[0] - '1' maps them to string keys, so "4/6
-            // ..." shows "4/6  " plus s3. Only single-digit steps match. A new step also hides any
-            // earlier "! " note.
-            if (line.Length > 3 && line[1] == '/' && line[2] == '6')
-            { stepNow.Text = line.Substring(0, 3) + "  " + Strings.Get("s" + (line[0] - '1'));
+            // Step lines look like "N/6 text" (slow route, strings s0 to s5) or "N/3 text" (quick
+            // route, f0 to f2). line[0] - '1' maps them to string keys, so "4/6 ..." shows "4/6  "
+            // plus s3. Only single-digit steps match. A new step also hides any earlier "! " note.
+            if (line.Length > 3 && line[1] == '/' && (line[2] == '6' || line[2] == '3'))
+            { stepNow.Text = line.Substring(0, 3) + "  " + Strings.Get((line[2] == '3' ? "f" : "s") + (line[0] - '1'));
               failText.Visible = false; }
         }));
         try
