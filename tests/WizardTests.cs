@@ -158,6 +158,14 @@ public class WizardTests
         Call(f, "Go", 1);
         Assert.Contains("✖ modified file: works only with the quick install", Get<Label>(f, "status").Text);
         Assert.False(Get<Button>(f, "next").Enabled);
+        // an APK without the scenes needs its OBB
+        string bare = Path.Combine(d, "bare.apk");
+        using (var z = System.IO.Compression.ZipFile.Open(bare, System.IO.Compression.ZipArchiveMode.Create)) {
+            z.CreateEntry("AndroidManifest.xml");
+            using (var w = new StreamWriter(z.CreateEntry("assets/bin/Data/globalgamemanagers").Open())) w.Write("\0\0\0\0 2017.4.36f1\0");
+        }
+        Get<TextBox>(f, "apk").Text = bare;
+        Assert.Contains("✖ the OBB is missing", Get<Label>(f, "status").Text);
         Call(f, "Go", 4);
         Assert.False(Get<Button>(f, "updBtn").Visible);
         Get<CheckBox>(f, "hasUnity").Checked = true;
