@@ -18,7 +18,7 @@ namespace UnityEngine
         public static int Frame { get; private set; }
 
         /// <summary>Calls the assembly's [RuntimeInitializeOnLoadMethod] methods of one load type.</summary>
-        public static void RunInitializers(Assembly scripts, RuntimeInitializeLoadType when)
+        static void RunInitializers(Assembly scripts, RuntimeInitializeLoadType when)
         {
             foreach (Type t in scripts.GetTypes())
                 foreach (MethodInfo m in t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
@@ -40,7 +40,6 @@ namespace UnityEngine
         public static void Step(float dt)
         {
             Frame++;
-            Time.unscaledDeltaTime = dt;
             Time.deltaTime = dt * Time.timeScale;
             Time.time += Time.deltaTime;
             Time.unscaledTime += dt;

@@ -1,6 +1,5 @@
 // Stand-in for the Unity engine's camera, renderer, mesh and material classes. Nothing is drawn:
 // they hold plain values that the host sets, and a camera projects as an orthographic view box.
-using System.Collections.Generic;
 using System.Linq;
 
 namespace UnityEngine
@@ -78,14 +77,13 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        readonly Dictionary<string, float> floats = new Dictionary<string, float>();
         public Shader shader;
         public Color color = Color.white;
         public Texture mainTexture;
         public int renderQueue = 2000;
-        public bool HasProperty(string property) => property == "_Color" || property == "_MainTex" || floats.ContainsKey(property);
-        public float GetFloat(string property) => floats.TryGetValue(property, out float v) ? v : 0;
-        public void SetFloat(string property, float value) { floats[property] = value; }
+        /// <summary>The colour and main texture that every shader here has.</summary>
+        public bool HasProperty(string property) => property == "_Color" || property == "_MainTex";
+        public float GetFloat(string property) => 0;
     }
 
     public class Texture : Object
