@@ -1,4 +1,5 @@
 using System.IO;
+using System.IO.Compression;
 using Xunit;
 
 public class FastInstallTests
@@ -34,6 +35,13 @@ public class FastInstallTests
         Assert.False(File.Exists(Path.Combine(data, "lang.txt")));
         Assert.True(File.Exists(Path.Combine(data, "globalgamemanagers")));
         Assert.False(Directory.Exists(dir + ".update"));
+
+        // a bundle that wraps the APK as its one .obb: the cutscenes and the icon come from the unwrapped APK
+        string bundle = Path.Combine(home, "game.zip"), other = Path.Combine(home, "wrapped");
+        using (var z = ZipFile.Open(bundle, ZipArchiveMode.Create)) z.CreateEntryFromFile(apk, "Android/obb/game.obb");
+        Assert.Equal(0, GameData.Run(setup, home, "--fast-install", bundle, "-", other).code);
+        Assert.Equal("video", File.ReadAllText(Path.Combine(other, "TeenyTitans_Data", "StreamingAssets", "Videos", "intro.mp4")));
+        Assert.True(File.Exists(Path.Combine(other, "TeenyTitans_Data", "icon.ico")));
 
         // without shell.zip beside Setup.exe
         r = GameData.Run(GameData.SetupCopy(shell: false), home, "--fast-install", apk, "-", Path.Combine(home, "other"));

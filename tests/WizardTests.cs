@@ -113,6 +113,14 @@ public class WizardTests
         Assert.Equal("Close", next.Text);
         next.PerformClick();
         Assert.True(f.IsDisposed);
+
+        // a folder that can't be made is reported the same way, not thrown from the click
+        f = Open("en");
+        Get<TextBox>(f, "apk").Text = GameData.Apk(Path.Combine(d, "game.apk"));
+        Get<TextBox>(f, "dir").Text = Path.Combine(d, "game.apk", "game");
+        Call(f, "Go", 5);
+        Pump(() => Get<bool>(f, "failed"));
+        f.Close();
     });
 
     [Fact]
@@ -144,6 +152,7 @@ public class WizardTests
         Assert.Equal(4, Page(f));
         Assert.Equal(apk, Get<TextBox>(f, "apk").Text);
         Assert.Equal(4, Get<int>(f, "gameLang"));
+        Assert.Equal("Français", On(f, 3).OfType<ComboBox>().Single().SelectedItem);
         Assert.True(Get<CheckBox>(f, "agree").Checked);
         Assert.Equal("Update", Get<Button>(f, "next").Text);
         f.Close();
@@ -177,6 +186,10 @@ public class WizardTests
         exe.Text = Path.Combine(GameData.Bin, "Unity.exe");
         Assert.Equal("✔ Unity 2017.4.36f1 found", state.Text);
         Assert.True(Get<Button>(f, "next").Enabled);
+        // another setup language rebuilds the pages and keeps the entry
+        On(f, 0).OfType<RadioButton>().First(r => r.Text == "Español").Checked = true;
+        Assert.True(Get<CheckBox>(f, "hasUnity").Checked);
+        Assert.Equal(Path.Combine(GameData.Bin, "Unity.exe"), exe.Text);
         f.Close();
     });
 

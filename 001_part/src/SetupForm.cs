@@ -40,6 +40,12 @@ class SetupForm : Form
     readonly Font body = new Font("Segoe UI", 10.5f), bold = new Font("Segoe UI", 10.5f, FontStyle.Bold);
     int page, gameLang = -1;
     bool failed;
+    /// <summary>
+    /// The install folder, read from the dir box on the UI thread when the installation starts, so
+    /// that Log can write there from the worker thread.
+    /// </summary>
+    string installDir;
+    bool unityPreset;
     Package apkPkg, obbPkg;
 
     static string InstalledDir()
@@ -88,7 +94,9 @@ class SetupForm : Form
         head.Controls.Add(heading); head.Controls.Add(stepNo);
         using (Stream ls = Assembly.GetExecutingAssembly().GetManifestResourceStream("logo.png"))
         {
-            Image logo = Image.FromStream(ls);
+            // GDI+ reads an image from its stream for as long as the image lives, so the logo is
+            // copied into a bitmap that no longer needs the stream disposed below.
+            Image logo = new Bitmap(Image.FromStream(ls));
             head.Controls.Add(new PictureBox
             {
                 Image = logo, SizeMode = PictureBoxSizeMode.Zoom,
@@ -226,8 +234,9 @@ class SetupForm : Form
         y = Para(4, Strings.Get("t4b"), y);
         string preset = Pipeline.KnownUnity();
         hasUnity.Text = Strings.Get("hasunity"); hasUnity.Bounds = new Rectangle(0, y, W, 28);
-        hasUnity.Checked = (preset != null);
-        unityExe.Text = preset ?? "";
+        // The preset is taken on the first build only, so a rebuild for another language keeps
+        // what the user entered.
+        if (!unityPreset) { unityPreset = true; hasUnity.Checked = (preset != null); unityExe.Text = preset ?? ""; }
         pages[4].Controls.Add(hasUnity);
         y = Picker(4, unityExe, y + 30, "Unity.exe|Unity.exe");
         unityState.Bounds = new Rectangle(0, y, W, 24);
@@ -409,7 +418,7 @@ class SetupForm : Form
     void Log(string line)
     {
         // Log is called from the worker thread, so control updates go through BeginInvoke. The
-        // file append below runs on the calling thread.
+        // file append below runs on the calling thread, and so reads installDir, not the dir box.
         BeginInvoke(new Action(() =>
         {
             log.AppendText(line + Environment.NewLine);
@@ -425,9 +434,9 @@ class SetupForm : Form
         }));
         try
         {   // Also kept as a log file in the install folder.
-            Directory.CreateDirectory(dir.Text);
+            Directory.CreateDirectory(installDir);
             // File errors are ignored so that logging can never abort the installation.
-            File.AppendAllText(Path.Combine(dir.Text, "setup-log.txt"), line + Environment.NewLine);
+            File.AppendAllText(Path.Combine(installDir, "setup-log.txt"), line + Environment.NewLine);
         }
         catch (Exception) { }
     }
@@ -435,28 +444,32 @@ class SetupForm : Form
     // Runs the conversion pipeline on its own thread.
     void Install()
     {
-        Directory.CreateDirectory(dir.Text);
         // The code is read on the UI thread before the worker starts. null means the system
-        // language.
+        // language. The other controls are read here too, since the worker must not touch them.
         string lang = LangCodes[gameLang];
+        string apkText = apk.Text, obbText = obb.Text, unity = hasUnity.Checked ? unityExe.Text : null;
+        bool keepDxt = dxt.Checked;
+        installDir = dir.Text;
         new Thread(() =>
         {
             // UpdateFlow parses these "APK: path -> name" and "OBB: path -> name" lines back out
             // of setup-log.txt. Changing the prefix or the " -> " separator stops the file fields
             // being prefilled.
-            Log("APK: " + apk.Text + " -> " + (apkPkg != null ? apkPkg.Name : "?"));
-            Log("OBB: " + obb.Text + " -> " + (obbPkg != null ? obbPkg.Name : "-"));
+            Log("APK: " + apkText + " -> " + (apkPkg != null ? apkPkg.Name : "?"));
+            Log("OBB: " + obbText + " -> " + (obbPkg != null ? obbPkg.Name : "-"));
             Log("lang: " + (lang ?? "system"));
             try
             {
+                // A folder that can't be made fails here and is reported like any other failure.
+                Directory.CreateDirectory(installDir);
                 // The OBB is passed only when the APK lacks scenes and the OBB parsed without
                 // error. Otherwise the pipeline gets null.
-                string obbPath = (!apkPkg.HasScenes && obbPkg != null && obbPkg.Error == null) ? obb.Text : null;
+                string obbPath = (!apkPkg.HasScenes && obbPkg != null && obbPkg.Error == null) ? obbText : null;
                 Action<int> pct = v => BeginInvoke(new Action(() => { bar.Value = v; }));
                 if (fast)
-                    Pipeline.Fast(apk.Text, obbPath, dir.Text, lang, dxt.Checked, Log, pct);
+                    Pipeline.Fast(apkText, obbPath, installDir, lang, keepDxt, Log, pct);
                 else
-                    Pipeline.Run(apk.Text, obbPath, dir.Text, hasUnity.Checked ? unityExe.Text : null, lang, Log, pct);
+                    Pipeline.Run(apkText, obbPath, installDir, unity, lang, Log, pct);
                 BeginInvoke(new Action(() => Go(6)));
             }
             catch (Exception ex)
@@ -525,6 +538,8 @@ class SetupForm : Form
         string dl = Path.Combine(d, "TeenyTitans_Data", "lang.txt");
         // An unknown or missing code gives IndexOf -1, which becomes 0, the system-language entry.
         gameLang = File.Exists(dl) ? Math.Max(0, Array.IndexOf(LangCodes, File.ReadAllText(dl).Trim())) : 0;
+        // The game-language page shows the restored language too.
+        foreach (Control c in pages[3].Controls) if (c is ComboBox) ((ComboBox)c).SelectedIndex = gameLang;
         agree.Checked = true;
         // Consent is taken as already given. The wizard jumps straight to the folder page when the
         // recovered files still pass, otherwise to the files page.

@@ -85,6 +85,8 @@ internal static class Pipeline {
         Copy(build, dir);
 
         File.WriteAllText(Path.Combine(dir, "TeenyTitans_Data", "debug.txt"), "false\n");
+        // InstalledVersion reads this file back.
+        File.WriteAllText(Path.Combine(dir, "TeenyTitans_Data", "theteenyrecomp-version.txt"), Version);
         string lf = Path.Combine(dir, "TeenyTitans_Data", "lang.txt");
         // A null language removes any lang.txt an earlier install left behind.
         if (lang != null) File.WriteAllText(lf, lang); else if (File.Exists(lf)) File.Delete(lf);
@@ -213,7 +215,7 @@ internal static class Pipeline {
         }
 
         // the cutscenes and the icon
-        using (ZipArchive a = ZipFile.OpenRead(apk)) {
+        using (ZipArchive a = ZipFile.OpenRead(Identify.Unwrap(apk))) {
             foreach (ZipArchiveEntry e in a.Entries)
                 if (e.FullName.StartsWith("assets/Videos/") && e.FullName.EndsWith(".mp4")) {
                     string dest = Path.Combine(dir, "TeenyTitans_Data", "StreamingAssets", "Videos", Path.GetFileName(e.FullName));

@@ -177,7 +177,7 @@ public class PortDebugDump : MonoBehaviour
             Debug.Log("[PortDebug] hand " + Path(r.transform) + " enabled=" + r.enabled + " type=" + r.GetType().Name
                 + " shader=" + (mat ? mat.shader.name + " supported=" + mat.shader.isSupported : "-")
                 + " tex=" + (mat && mat.mainTexture ? mat.mainTexture.name : "null")
-                + " sprite=" + (s ? s.Collection.name + "#" + s.spriteId + " color=" + s.color : "-"));
+                + " sprite=" + (s ? (s.Collection ? s.Collection.name : "-") + "#" + s.spriteId + " color=" + s.color : "-"));
         }
 
         // Localization: did Language pick up the selected language, and do keys resolve?

@@ -66,10 +66,10 @@ public class PortDisplaySettings : MonoBehaviour
 		s.modeText = Text(grp.Find("CurrentLanguageMode"));
 		s.resText = Text(grp.Find("CurrentLanguageRes"));
 		s.fpsText = Text(grp.Find("CurrentLanguageFps"));
-		// The preset list depends on orientation, so a flip must refill it before the values are
-		// shown.
+		// The preset list depends on orientation, and in portrait on the window mode too, so a flip
+		// must refill it before the values are shown.
 		Action toggleOri = () => { s.portrait = !s.portrait; s.FillResolutions(); s.ShowValues(); };
-		Action toggleMode = () => { s.fullScreen = !s.fullScreen; s.ShowValues(); };
+		Action toggleMode = () => { s.fullScreen = !s.fullScreen; if (s.portrait) s.FillResolutions(); s.ShowValues(); };
 		Click(grp.Find("ChangeLanguageLeft"), toggleOri);
 		Click(grp.Find("ChangeLanguageRight"), toggleOri);
 		Click(grp.Find("ChangeLanguageLeftMode"), toggleMode);
