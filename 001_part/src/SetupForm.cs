@@ -494,7 +494,7 @@ class SetupForm : Form
     {
         string v = fast ? Pipeline.InstalledVersion(dir.Text) : null;
         updNote.Visible = (v != null);
-        if (v != null) updNote.Text = string.Format(Strings.Get("upd"), v, "1.1.0");
+        if (v != null) updNote.Text = string.Format(Strings.Get("upd"), v, Pipeline.Version);
     }
 
     // Re-runs the installation over an existing folder, reusing the files and the
@@ -518,8 +518,8 @@ class SetupForm : Form
         }
         // Finding the same version in the folder asks a different question from finding an older
         // one.
-        if (MessageBox.Show(this, string.Format(Strings.Get(v == "1.1.0" ? "updsame" : "updask"),
-                v, "1.1.0"), Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
+        if (MessageBox.Show(this, string.Format(Strings.Get(v == Pipeline.Version ? "updsame" : "updask"),
+                v, Pipeline.Version), Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
             return;
         dir.Text = d;
         // Remember where the files came from last time, so the second screen is already full.
