@@ -51,7 +51,7 @@ static class Identify {
     public static string Unwrap(string path) {
         using (ZipArchive z = ZipFile.OpenRead(path)) {
             // A real APK or OBB is returned unchanged, so it is never unwrapped.
-            if (z.GetEntry("AndroidManifest.xml") != null || z.GetEntry("assets/bin/Data/level1") != null) return path;
+            if (z.GetEntry("AndroidManifest.xml") != null || z.GetEntry(Data + "level1") != null) return path;
             ZipArchiveEntry[] packs = z.Entries.Where(e => e.FullName.EndsWith(".obb", StringComparison.OrdinalIgnoreCase)).ToArray();
             if (packs.Length != 1) return path;
             string target = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "TheTeenyRecomp-" + packs[0].Name);
@@ -67,7 +67,7 @@ static class Identify {
         try {
             using (ZipArchive z = ZipFile.OpenRead(Unwrap(path))) {
                 bool apk = z.GetEntry("AndroidManifest.xml") != null;
-                p.HasScenes = z.GetEntry("assets/bin/Data/level1") != null;
+                p.HasScenes = z.GetEntry(Data + "level1") != null;
                 // An APK manifest takes precedence over the scene check.
                 if (apk) p.Kind = "apk"; else if (p.HasScenes) p.Kind = "obb"; else { p.Error = "unknown"; return p; }
 
