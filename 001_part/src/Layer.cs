@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -179,8 +180,7 @@ internal static class Layer
             string cur = ShaOf(d);
             var delta = j.Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(layerDir, "patches", p + ".json")));
             // pick the variant whose base matches the current file
-            var variant = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.Cast<Dictionary<string, object>>(
-                (ArrayList)((Dictionary<string, object>)delta)["variants"]), v => (string)v["base"] == cur);
+            var variant = ((ArrayList)delta["variants"]).Cast<Dictionary<string, object>>().FirstOrDefault(v => (string)v["base"] == cur);
             if (variant == null) throw new Exception("base differs: " + p);
             List<byte[]> l = Lines(d);
             var ops = (ArrayList)variant["ops"];
@@ -189,10 +189,9 @@ internal static class Layer
                 var op = (ArrayList)ops[o];
                 int start = (int)op[0], end = (int)op[1];
                 l.RemoveRange(start, end - start);
-                l.InsertRange(start, System.Linq.Enumerable.Select(
-                    System.Linq.Enumerable.Cast<string>((ArrayList)op[2]), Encode));
+                l.InsertRange(start, ((ArrayList)op[2]).Cast<string>().Select(Encode));
             }
-            byte[] r = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.SelectMany(l, x => x));
+            byte[] r = l.SelectMany(x => x).ToArray();
             // A mismatch throws before writing, leaving this file as it was.
             if (ShaOf(r) != (string)variant["target"]) throw new Exception("patch result differs: " + p);
             File.WriteAllBytes(path, r);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 
 // Read, edit and rewrite a Unity serialized file (format 17).
 internal class SFile
@@ -135,7 +136,7 @@ internal class SFile
         }
         w(BitConverter.GetBytes(Objects.Count));
         // bodies keep the order of their original offsets
-        int[] order = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Range(0, Objects.Count), i => Objects[i].Start));
+        int[] order = Enumerable.Range(0, Objects.Count).OrderBy(i => Objects[i].Start).ToArray();
         var off = new int[Objects.Count];
         long cursor = 0;
         foreach (var i in order)

@@ -19,13 +19,12 @@ internal class Shell
         var s = new Shell();
         var ours = new SFile(File.ReadAllBytes(Path.Combine(data, "globalgamemanagers")));
         // First throws when globalgamemanagers holds no object of that class.
-        s.RuntimeInit = System.Linq.Enumerable.First(ours.Objects, o => ours.ClassId(o) == 300).Body;
-        s.PlayerSettings = System.Linq.Enumerable.First(ours.Objects, o => ours.ClassId(o) == 129).Body;
+        s.RuntimeInit = ours.Objects.First(o => ours.ClassId(o) == 300).Body;
+        s.PlayerSettings = ours.Objects.First(o => ours.ClassId(o) == 129).Body;
         s.DefaultResources = File.ReadAllBytes(Path.Combine(data, "Resources", "unity default resources"));
         // Names sort ordinally and the Resources files come last, so for a shader name found twice
         // the first file in this order wins.
-        var bundles = System.Linq.Enumerable.OrderBy(
-            System.Linq.Enumerable.Select(Directory.GetFiles(data), Path.GetFileName), x => x, StringComparer.Ordinal).ToList();
+        var bundles = Directory.GetFiles(data).Select(Path.GetFileName).OrderBy(x => x, StringComparer.Ordinal).ToList();
         bundles.Add("Resources/unity_builtin_extra");
         bundles.Add("Resources/unity default resources");
         foreach (string n in bundles)
@@ -52,9 +51,7 @@ internal class Shell
                         string name = r.Str();
                         if (name.EndsWith("_MENUS,GUI"))
                         {
-                            string[] l = System.Linq.Enumerable.ToArray(
-                                System.Linq.Enumerable.Where(r.Str().Split('\n'), x => x.Contains("name=\"PORT_")));
-                            s.PortLines[name] = System.Linq.Enumerable.ToArray(l);
+                            s.PortLines[name] = r.Str().Split('\n').Where(x => x.Contains("name=\"PORT_")).ToArray();
                         }
                     }
                 }
@@ -89,7 +86,7 @@ internal class Shell
     public void WritePack(string zip, string win, string playerExe)
     {
         // Create mode needs a file that does not exist yet.
-        if (File.Exists(zip)) System.IO.File.Delete(zip);
+        if (File.Exists(zip)) File.Delete(zip);
         using (var z = ZipFile.Open(zip, ZipArchiveMode.Create))
         {
             Action<string, byte[]> put = (n, b) => { using (var s = z.CreateEntry(n, CompressionLevel.Optimal).Open()) s.Write(b, 0, b.Length); };
@@ -109,10 +106,9 @@ internal class Shell
             // Stored under a fixed name whatever the source file is called.
             z.CreateEntryFromFile(playerExe, "player/TeenyTitans.exe", CompressionLevel.Optimal);
             foreach (string dir in new[] { "TeenyTitans_Data/Managed", "TeenyTitans_Data/Mono" })
-                pack.AddRange(System.Linq.Enumerable.Select(
-                    Directory.GetFiles(Path.Combine(win, dir), "*", SearchOption.AllDirectories)
-                        .Where(x => !x.EndsWith(".xml") && !x.Replace('\\', '/').Contains("/Mono/etc/mono/")),
-                    x => x.Substring(win.Length + 1).Replace('\\', '/')));
+                pack.AddRange(Directory.GetFiles(Path.Combine(win, dir), "*", SearchOption.AllDirectories)
+                    .Where(x => !x.EndsWith(".xml") && !x.Replace('\\', '/').Contains("/Mono/etc/mono/"))
+                    .Select(x => x.Substring(win.Length + 1).Replace('\\', '/')));
             // Ordinal order fixes the entry order in the zip.
             foreach (string rel in pack.OrderBy(x => x, StringComparer.Ordinal))
                 z.CreateEntryFromFile(Path.Combine(win, rel), "player/" + rel, CompressionLevel.Optimal);

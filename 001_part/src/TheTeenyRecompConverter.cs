@@ -51,7 +51,7 @@ static class Converter {
         return o.ToArray();
     }
     /// <summary>Length-prefixed printable ASCII strings in a body with their offsets, at most one per printable run.</summary>
-    static System.Collections.Generic.IEnumerable<Tuple<int, string>> Strings(byte[] b) {
+    static IEnumerable<Tuple<int, string>> Strings(byte[] b) {
         for (int i = 0; i < b.Length;) {
             if (b[i] < 32 || b[i] > 126) { i++; continue; }
             // Runs are capped at 120 bytes, so a longer printable stretch is split into several
