@@ -2,6 +2,7 @@
 // and TouchScript. Plain classes with only the members the scripts call; nothing is rendered.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 namespace TMPro
@@ -69,7 +70,7 @@ public class tk2dUIItem : MonoBehaviour
     {
         OnClick?.Invoke();
         if (sendMessageTarget == null || SendMessageOnClickMethodName == "") return;
-        foreach (MonoBehaviour b in System.Linq.Enumerable.OfType<MonoBehaviour>(sendMessageTarget.components.ToArray()))
+        foreach (MonoBehaviour b in sendMessageTarget.components.ToArray().OfType<MonoBehaviour>())
             b.GetType().GetMethod(SendMessageOnClickMethodName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public
                 | System.Reflection.BindingFlags.NonPublic, null, Type.EmptyTypes, null)?.Invoke(b, null);
     }
